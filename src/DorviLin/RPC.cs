@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Reflection;
 using vim;
-using vib = global::vim.block.ivector_block_utils;
 
 using String = System.String;
 
