@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Reflection;
 using vim;
-using vib = global::vim.block.ivector_block_utils;
 
 using String = System.String;
 
@@ -203,6 +202,8 @@ namespace DorviLin
 			public void OnCompleted(Action continuation)
 			{
 				Volatile.Write(ref this.continuation, continuation);
+				if (IsCompleted)
+					Continue();
 			}
 
 			public RpcResponse GetResult() => response;
