@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using vim;
+using Switchback = vim.Switchback;
+using SearchProto = vim.SearchProto;
 
 namespace Evvirel
 {
