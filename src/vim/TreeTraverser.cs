@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace vim
 {
@@ -31,7 +32,8 @@ namespace vim
 		{
 			if (OnNodeEnter?.Invoke(node) ?? true)
 			{
-				foreach (var child in GetChildren(node))
+				// a node's children are all listed before the first is visited
+				foreach (var child in GetChildren(node).ToList())
 					Visit(child);
 			}
 			OnNodeLeave?.Invoke();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -27,6 +28,11 @@ namespace Bentley.GeometryNET
 	{
 		// rows of the 3x3 matrix, then the translation
 		internal DPoint3d rowX, rowY, rowZ, translation;
+
+		public DPoint3d RowX => rowX;
+		public DPoint3d RowY => rowY;
+		public DPoint3d RowZ => rowZ;
+		public DPoint3d Translation => translation;
 	}
 }
 
@@ -54,6 +60,8 @@ namespace Bentley.DgnPlatformNET
 	public struct ElementId
 	{
 		internal long id;
+
+		public static explicit operator long(ElementId e) => e.id;
 	}
 
 	public struct LevelId
@@ -71,6 +79,7 @@ namespace Bentley.DgnPlatformNET
 	{
 		internal string name;
 
+		public string Name => name;
 		public LevelId LevelId { get; internal set; }
 		public double Transparency { get; internal set; }
 	}
@@ -87,7 +96,7 @@ namespace Bentley.DgnPlatformNET
 	public class ElementDisplayParameters
 	{
 		// the stand-in's elements carry true colors only
-		internal ElementDisplayParameters(Element e)
+		public ElementDisplayParameters(Element e)
 		{
 			LineColorTBGR = LineColor = e.color;
 			Level = e.level;
@@ -101,7 +110,7 @@ namespace Bentley.DgnPlatformNET
 
 	public class ElementMatSymbology
 	{
-		internal ElementMatSymbology(Element e)
+		public ElementMatSymbology(Element e)
 		{
 			FillColor = e.fill;
 		}
@@ -144,6 +153,13 @@ namespace Bentley.DgnPlatformNET
 		public string GetFileName() => path;
 		public IEnumerable<ModelIndex> GetModelIndexCollection() => models.Select(m => new ModelIndex { ModelType = m.type, Name = m.name, Id = m.id });
 		public ViewGroupCollection GetViewGroups() => viewGroups;
+
+		// sheet output: a plain text plot of the model's elements (one box a line, in UORs)
+		public void PlotToFile(int modelId, string file)
+		{
+			var m = models.Find(x => x.id == modelId);
+			File.WriteAllLines(file, new[] { $"plot {Path.GetFileName(path)} {m.name}" }.Concat(m.elements.Where(e => e.box != null).Select(e => $"box {e.id} {string.Join(",", e.box)}")));
+		}
 	}
 
 	public class ViewGroupCollection
@@ -298,6 +314,7 @@ namespace Bentley.DgnPlatformNET.Elements
 		public DgnModel DgnModel => model;
 		public DgnModelRef DgnModelRef => model;
 		public IEnumerable<Element> GetChildren() => children;
+		public ElementId ElementId => new ElementId { id = id };
 
 		// native element block: the UTF-8 path of the element's file
 		public IntPtr GetNativeElementRef()
@@ -315,6 +332,25 @@ namespace Bentley.DgnPlatformNET.Elements
 	public class DisplayableElement : Element
 	{
 		public MaterialPropertiesExtension GetAsMaterialPropertiesExtension() => new MaterialPropertiesExtension();
+
+		// the element's facets: the triangles of its box's faces (3 points each, UORs); a flat box keeps its two sides
+		public IList<DPoint3d> GetFacets()
+		{
+			var f = new List<DPoint3d>();
+			if (box == null)
+				return f;
+			double[] d = { box[3] - box[0], box[4] - box[1], box[5] - box[2] };
+			// corner i: bit 0 x, bit 1 y, bit 2 z; faces -x +x -y +y -z +z as quads
+			int[] faces = { 0, 4, 6, 2, 1, 3, 7, 5, 0, 1, 5, 4, 2, 6, 7, 3, 0, 2, 3, 1, 4, 5, 7, 6 };
+			for (int a = 0; a < 6; a++)
+				if (d[(a / 2 + 1) % 3] != 0 && d[(a / 2 + 2) % 3] != 0)
+					foreach (int k in new[] { 0, 1, 2, 0, 2, 3 })
+					{
+						int c = faces[a * 4 + k];
+						f.Add(new DPoint3d(box[(c & 1) * 3], box[1 + (c >> 1 & 1) * 3], box[2 + (c >> 2 & 1) * 3]));
+					}
+			return f;
+		}
 	}
 
 	public class CellHeaderElement : DisplayableElement { }
@@ -327,5 +363,12 @@ namespace Bentley.DgnPlatformNET.Elements
 	{
 		public static PointCloudQuery GetAsPointCloudQuery(Element e) =>
 			e is PointCloudElement ? new PointCloudQuery { id = e.id, level = e.level, description = e.description, model = e.model } : null;
+
+		// the cloud's points (UORs): the lines of its file that hold at least "x y z"
+		public IEnumerable<DPoint3d> GetPoints() =>
+			from line in File.ReadLines(description)
+			let w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+			where w.Length >= 3
+			select new DPoint3d(double.Parse(w[0], CultureInfo.InvariantCulture), double.Parse(w[1], CultureInfo.InvariantCulture), double.Parse(w[2], CultureInfo.InvariantCulture));
 	}
 }
