@@ -81,6 +81,11 @@ namespace DorviLin
 		{
 		}
 
+		/// <summary>A type-0 frame from a peer: a document event or marker that it broadcast.</summary>
+		public virtual void OnSMarkerApi(AppCommon from, SMarkerApi api)
+		{
+		}
+
 		public virtual void RequestLogFiles(Action<List<string>> answer)
 		{
 			answer(new List<string>());

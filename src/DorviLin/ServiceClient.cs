@@ -185,6 +185,9 @@ namespace DorviLin
 					var rpc = reply && from != null && from != appMaster.appShare ? from.rpc : appMaster.rpc;
 					rpc.OnInputMsgRPC(from, msg, msgRPC);
 					break;
+				case 0:
+					appMaster.OnSMarkerApi(GetApp(msg.src_peer_id), SMarkerApi.Deserialize(msg.buf));
+					break;
 			}
 		}
 
@@ -209,7 +212,11 @@ namespace DorviLin
 			}
 			app.pid = int.Parse(info[1]);
 			if (app.kind == AppCommon.KindShare)
+			{
+				// Calls to the share and their replies use the master's rpc, whichever object makes them.
+				app.rpc = appMaster.rpc;
 				appMaster.appShare = app;
+			}
 			bool readyChanged = false, projectChanged = false;
 			var viewer = app as AppViewerMirrorClient;
 			if (viewer != null)

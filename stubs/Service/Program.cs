@@ -1,8 +1,10 @@
-// Stands in for the vendor's service program: `mono Service.exe` runs the router and the share peer.
+// Stands in for the vendor's service program: `mono Service.exe` runs the router and the share peer; `viewer` and `previewgen` run those programs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using DorviLin;
+using vim;
 
 namespace Service
 {
@@ -10,31 +12,67 @@ namespace Service
 	{
 		static void Main(string[] args)
 		{
-			var config = new AppConfig { kind = AppCommon.KindShare };
-			var router = new ServiceRouter(config.port);
-			Console.WriteLine("service on localhost:{0}", router.Port);
-			new ServiceClient(new ShareApp(config)).Begin(5, false, ok => Console.WriteLine("share peer {0}", ok ? "connected" : "not connected"));
+			string role = args.Length > 0 ? args[0] : AppCommon.KindShare;
+			var config = new AppConfig { kind = role };
+			Peer app;
+			if (role == AppCommon.KindViewer)
+				app = new ViewerApp(config);
+			else if (role == AppCommon.KindPreviewGen)
+				app = new PreviewGenApp(config);
+			else
+			{
+				var router = new ServiceRouter(config.port);
+				Console.WriteLine("service on localhost:{0}", router.Port);
+				app = new ShareApp(config);
+			}
+			new ServiceClient(app).Begin(10, false, ok => Console.WriteLine("{0} peer {1}", role, ok ? "connected" : "not connected"));
+			string line;
+			while ((line = Console.ReadLine()) != null)
+				app.OnLine(line.Trim());
 			Thread.Sleep(Timeout.Infinite);
 		}
 	}
 
-	/// <summary>The share peer (the clients' appShare): asks each CAD client for its log files.</summary>
-	public class ShareApp : AppMasterClient
+	/// <summary>A program on the service: knows the other peers and takes typed lines.</summary>
+	public class Peer : AppMasterClient
 	{
-		public ShareApp(AppConfig config) : base(config)
+		readonly List<AppMirrorClient> peers = new List<AppMirrorClient>();
+
+		public Peer(AppConfig config) : base(config)
+		{
+		}
+
+		public virtual void OnLine(string line)
 		{
 		}
 
 		public override void OnConnected(AppClient app)
 		{
-			var cad = app as AppMirrorClient;
-			if (cad == null || cad.kind != KindCad)
-				return;
-			cad.rpc.request(cad, "rpcRequestLogFiles", null, (res, data) =>
-			{
-				var files = data == null ? null : MsgArg.Deserialize(data).asStrings?.list;
-				Console.WriteLine("peer {0} log files ({1}): {2}", cad.PeerID, res, files == null ? "" : string.Join(", ", files));
-			});
+			if (app is AppMirrorClient mirror)
+				lock (peers)
+					peers.Add(mirror);
+		}
+
+		public override void OnDisconnected(AppClient app)
+		{
+			lock (peers)
+				peers.Remove(app as AppMirrorClient);
+		}
+
+		protected List<AppMirrorClient> Peers(string kind)
+		{
+			lock (peers)
+				return peers.Where(p => p.kind == kind && p.IsConnected).ToList();
+		}
+
+		public override void OnSMarkerApi(AppCommon from, SMarkerApi api)
+		{
+			Console.WriteLine("peer {0}: {1} {2}", from?.PeerID, api.code, api.file_name);
+		}
+
+		protected static void Print(RPC.Result res, byte[] data, Func<byte[], string> text)
+		{
+			Console.WriteLine(res != RPC.Result.Ok || data == null ? "answer: " + res + (data == null ? " (none)" : "") : text(data));
 		}
 	}
 }
