@@ -46,6 +46,7 @@ namespace Evvirel
 
             m_scenes = new Dictionary<string, BentleyScene>();
             m_scenePartsStack = new Stack<BentleyScene>();
+            CurrentScenePart = null;
 
             
 

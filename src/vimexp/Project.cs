@@ -78,9 +78,6 @@ namespace vimexp
 			CadModelMergeData modelMergeData, Action<EntityStorage, ulong> exportAttributes,
 			bool reserved1, object reserved2, bool reserved3, object reserved4)
 		{
-			// Export keeps the root scene of its previous export: a node of another project is no parent
-			if (parent != null && (parent.part >= parts.Count || parts[parent.part].Node != parent))
-				parent = null;
 			var link = new VimedTreeNode { source_id = ulong.TryParse(docId, out var sceneId) ? sceneId : Hash.Long(docId) };
 			ulong id = GetEvvirelIdFromSceneId(link.source_id);
 			merger?.UpdateLink(modelMergeData, link, out id);
