@@ -180,6 +180,21 @@ namespace Bentley.DgnPlatformNET
 
 		public void* GetNativeP() => (void*)native;
 		public bool TreatViewAs3D() => model.is3d;
+		public string Name => name;
+		public bool IsCameraOn => camera;
+
+		// The camera: eye, target and up in UORs, the lens angle in degrees; setting it turns it on.
+		public void GetCamera(out DPoint3d eye, out DPoint3d target, out DPoint3d up, out double lens)
+		{
+			eye = this.eye; target = this.target; up = this.up; lens = this.lens;
+		}
+
+		public void SetCamera(DPoint3d eye, DPoint3d target, DPoint3d up, double lens)
+		{
+			this.eye = eye; this.target = target; this.up = up; this.lens = lens;
+			camera = true;
+			Console.WriteLine($"View {number}: camera eye={eye} target={target} up={up} lens={lens}");
+		}
 	}
 
 	public class DgnAttachmentLoadOptions

@@ -1,6 +1,8 @@
 // Stand-in for MicroStation's session and add-in API (Bentley.MstnPlatformNET): the active design, key-ins, design open/close events.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -40,6 +42,8 @@ namespace Bentley.MstnPlatformNET
 		{
 			keyins["VIEWATTRIBUTESDIALOG SETCLIPVOLUMEATTRIBUTE"] = SetClipVolumeAttribute;
 			keyins["print"] = a => Print();
+			keyins["select"] = a => Select(DgnModel.Find(model.elements, long.Parse(a)) ?? throw new COMException($"Element {a} not found in {model.name}"));
+			keyins["model active"] = a => Activate(file.models.Find(m => m.name == a) ?? throw new COMException($"Model {a} not found"));
 		}
 
 		public DgnModel GetActiveDgnModel() => model;
@@ -101,6 +105,18 @@ namespace Bentley.MstnPlatformNET
 			if (!selection.Contains(e))
 				selection.Add(e);
 			Console.WriteLine($"Element selected: {e.id} ({Path.GetFileName(e.model.file.path)}, {e.model.name})");
+		}
+
+		// The view as a PNG file; every view of the stand-in is 1280 x 720 pixels and shows a plain background.
+		public void CaptureView(int viewNumber, string path)
+		{
+			using (var image = new Bitmap(1280, 720))
+			{
+				using (var g = Graphics.FromImage(image))
+					g.Clear(Color.White);
+				image.Save(path, ImageFormat.Png);
+			}
+			Console.WriteLine($"View {viewNumber} captured: {path}");
 		}
 
 		// VIEWATTRIBUTESDIALOG SETCLIPVOLUMEATTRIBUTE <view> <part> <attribute> <value>
