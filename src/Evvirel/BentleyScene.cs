@@ -59,7 +59,7 @@ namespace Evvirel
 					var node = part.AddNode((ulong)(long)e.ElementId, (level == null ? "" : level.Name + ": ") + e.GetType().Name + " " + (long)e.ElementId);
 					part.AddMesh(mesh, linker, node);
 				}
-				pb.Step(1, null);
+				pb.Step(1, name);
 			}
 			return pb.isCanceled;
 		}
