@@ -20,9 +20,13 @@ namespace DorviLin
 		/// <summary>Sends a frame from this program; dest_peer_id is the caller's.</summary>
 		public abstract void Post(Router.Msg msg);
 
-		/// <summary>To to_app, or with none to every peer (the share too when include_server_mirror).</summary>
+		/// <summary>
+		/// To to_app; with none a mirror's own peer (as RPC's request defaults to its owner), and the
+		/// master's to every peer (the share too when include_server_mirror).
+		/// </summary>
 		public void Post(byte[] buf, byte type, AppCommon to_app, bool include_server_mirror)
 		{
+			to_app = to_app ?? (this as AppMirrorClient);
 			Post(new Router.Msg
 			{
 				type = type,

@@ -90,9 +90,13 @@ namespace Evvirel.Tests
 		[Fact]
 		public void ActionReachesTheHandler()
 		{
+			var c = new App(router.Port);
+			Connect(c);
 			bAtA.rpc.action("rpcActionPing", B("one"), bAtA);
+			bAtA.rpc.action("rpcActionPing", B("two")); // a mirror's rpc with no target: that peer only
 			a.rpc.actionBroadcast("rpcActionPing", B("all"));
-			Assert.Equal(new[] { "one", "all" }, new[] { Next(b.got), Next(b.got) });
+			Assert.Equal(new[] { "one", "two", "all" }, new[] { Next(b.got), Next(b.got), Next(b.got) });
+			Assert.Equal("all", Next(c.got));
 		}
 
 		[Fact]
