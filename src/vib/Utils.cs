@@ -35,6 +35,19 @@ namespace vib
 			// The folder of the log files (SLog's and amazon.lib.Log's): EVVIREL_LOGS, else a folder under the temp folder.
 			internal static string Folder = Environment.GetEnvironmentVariable("EVVIREL_LOGS") ?? Path.Combine(Path.GetTempPath(), "Evvirel", "logs");
 
+			static readonly object sync = new object();
+
+			// Appends one timestamped line to the named log file in Folder.
+			internal static void Append(string fileName, string format, object[] args)
+			{
+				var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {(args.Length == 0 ? format : string.Format(format, args))}{Environment.NewLine}";
+				lock (sync)
+				{
+					Directory.CreateDirectory(Folder);
+					File.AppendAllText(Path.Combine(Folder, fileName), line);
+				}
+			}
+
 			public static void RequestLogFiles(Action<List<string>> answer)
 			{
 				answer(Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.log").ToList() : new List<string>());
