@@ -156,7 +156,7 @@ namespace DorviLin
 					appMaster.PeerID = msg.dest_peer_id;
 					connected = true;
 					appMaster.OnConnected(appMaster);
-					foreach (var app in all())
+					foreach (var app in GetApps())
 						appMaster.OnConnected(app);
 					welcomed.Set();
 					break;
@@ -191,7 +191,7 @@ namespace DorviLin
 			}
 		}
 
-		AppMirrorClient[] all()
+		public AppMirrorClient[] GetApps()
 		{
 			lock (peers)
 				return peers.Values.ToArray();

@@ -36,8 +36,6 @@ namespace Service
 	/// <summary>A program on the service: knows the other peers and takes typed lines.</summary>
 	public class Peer : AppMasterClient
 	{
-		readonly List<AppMirrorClient> peers = new List<AppMirrorClient>();
-
 		public Peer(AppConfig config) : base(config)
 		{
 		}
@@ -46,23 +44,9 @@ namespace Service
 		{
 		}
 
-		public override void OnConnected(AppClient app)
-		{
-			if (app is AppMirrorClient mirror)
-				lock (peers)
-					peers.Add(mirror);
-		}
-
-		public override void OnDisconnected(AppClient app)
-		{
-			lock (peers)
-				peers.Remove(app as AppMirrorClient);
-		}
-
 		protected List<AppMirrorClient> Peers(string kind)
 		{
-			lock (peers)
-				return peers.Where(p => p.kind == kind && p.IsConnected).ToList();
+			return ServiceClient.Singleton.GetApps().Where(p => p.kind == kind && p.IsConnected).ToList();
 		}
 
 		public override void OnSMarkerApi(AppCommon from, SMarkerApi api)

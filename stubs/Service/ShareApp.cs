@@ -98,6 +98,18 @@ namespace Service
 			}) { IsBackground = true }.Start();
 		}
 
+		// Exports into the project and has a viewer open it; -1 when the export fails.
+		void exportAndOpen(AppMirrorClient cad, ProjectRef project, bool all, Action<byte[]> answer)
+		{
+			export(cad, project.filePath, all, ok =>
+			{
+				if (ok)
+					openInViewer(project, answer);
+				else
+					answer(peerArg(-1));
+			});
+		}
+
 		public void rpcRequestExport(AppCommon from, byte[] data, Action<byte[]> answer)
 		{
 			var cad = (AppMirrorClient)from;
@@ -111,13 +123,7 @@ namespace Service
 			}
 			if (arg.asBool?.val != true)
 			{
-				export(cad, project.filePath, true, ok =>
-				{
-					if (ok)
-						openInViewer(project, answer);
-					else
-						answer(peerArg(-1));
-				});
+				exportAndOpen(cad, project, true, answer);
 				return;
 			}
 			// Night: each named project in turn, else the document's.
@@ -140,13 +146,7 @@ namespace Service
 			if (project == null)
 				answer(peerArg(-1));
 			else
-				export((AppMirrorClient)from, project.filePath, false, ok =>
-				{
-					if (ok)
-						openInViewer(project, answer);
-					else
-						answer(peerArg(-1));
-				});
+				exportAndOpen((AppMirrorClient)from, project, false, answer);
 		}
 
 		public void rpcRequestLinkViewer(AppCommon from, byte[] data, Action<byte[]> answer)

@@ -104,22 +104,23 @@ namespace Service
 			return args;
 		}
 
-		void call(string method, byte[] data, Func<byte[], string> text)
+		// The connected CAD app, or null after saying there is none.
+		AppMirrorClient cad()
 		{
 			var cad = Peers(KindCad).FirstOrDefault();
 			if (cad == null)
 				Console.WriteLine("no CAD app");
-			else
-				cad.rpc.request(cad, method, data, (res, bytes) => Print(res, bytes, text));
+			return cad;
+		}
+
+		void call(string method, byte[] data, Func<byte[], string> text)
+		{
+			cad()?.rpc.request(method, data, (res, bytes) => Print(res, bytes, text));
 		}
 
 		void act(string method, byte[] data)
 		{
-			var cad = Peers(KindCad).FirstOrDefault();
-			if (cad == null)
-				Console.WriteLine("no CAD app");
-			else
-				cad.rpc.action(method, data, cad);
+			cad()?.rpc.action(method, data);
 		}
 
 		static string list(byte[] b) => string.Join(", ", MsgArg.Deserialize(b).asStrings?.list ?? new List<string>());
