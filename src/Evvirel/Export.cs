@@ -463,10 +463,9 @@ namespace Evvirel
                                 return;
                         }
 
-                        // This path entry is pushed but not popped in this branch, unlike the
-                        // matching branch for attachments.
                         _currentItemPath.Push(MicroStationLinkMerger.GetNameForPath(pair));
                         mergeData = MicroStationLinkMerger.GetLeafModelMergeData(pair, _currentItemPath, false);
+                        _currentItemPath.Pop();
 
                         var ss1 = project.CreateScenePart(pointDocId, pointModelName, CurrentScenePart?.Node, 
                                                              transformPC, pointModelName, mergeData, 
@@ -475,10 +474,7 @@ namespace Evvirel
 
                         project.nodesEntities.DoneEntity();
 
-
-                        // Returning here skips every later point cloud in the model, not just this
-                        // one.
-                        return;
+                        continue;
                     }
 
                     _currentItemPath.Push(MicroStationLinkMerger.GetNameForPath(pair));

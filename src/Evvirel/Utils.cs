@@ -257,9 +257,6 @@ namespace Evvirel
 
             if (displayParams.IsLineColorTBGR)
             {
-                // The color bytes are read in reverse: byte 3 becomes red and byte 0 becomes
-                // transparency. For example, 0x00FF8000 gives the color (0, 1, 0.5) with
-                // transparency 0.
                 rawColor = BitConverter.GetBytes(displayParams.LineColorTBGR);
             }
             else
@@ -267,8 +264,8 @@ namespace Evvirel
                 rawColor = BitConverter.GetBytes(displayParams.LineColor);
             }
 
-            data.diffuse_color = new Vector3 { x = rawColor[3] / 255.0f, y = rawColor[2] / 255.0f, z = rawColor[1] / 255.0f };
-            data.transparency = rawColor[0] / 255.0f;
+            data.diffuse_color = new Vector3 { x = rawColor[0] / 255.0f, y = rawColor[1] / 255.0f, z = rawColor[2] / 255.0f };
+            data.transparency = rawColor[3] / 255.0f;
 
             // A fully opaque element color falls back to the transparency of its level.
             if (data.transparency == 0)
@@ -304,8 +301,6 @@ namespace Evvirel
 
             RasterFrameElement re = element as RasterFrameElement;
 
-            // This constructor reads the fill color in the other byte order: byte 0 is red and
-            // byte 3 is transparency.
             byte[] rawColor = BitConverter.GetBytes(matSymb.FillColor);
 
             // Raster frames take a texture from their description path and keep the default

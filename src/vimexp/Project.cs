@@ -81,7 +81,7 @@ namespace vimexp
 			var link = new VimedTreeNode { source_id = ulong.TryParse(docId, out var sceneId) ? sceneId : Hash.Long(docId) };
 			ulong id = GetEvvirelIdFromSceneId(link.source_id);
 			merger?.UpdateLink(modelMergeData, link, out id);
-			if (modelMergeData != null)
+			if (modelMergeData != null && !mergeData.models.Exists(m => m.path.SequenceEqual(modelMergeData.path)))
 			{
 				modelMergeData.cadModelId = id.ToString();
 				mergeData.models.Add(modelMergeData);

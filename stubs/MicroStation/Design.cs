@@ -3,7 +3,7 @@
 //   level <id> <name> [transparency 0..1]                      levels of the file (ids from 1)
 //   model <name> 3d|2d|sheet [origin=x,y,z] [uor=<UORs per sub unit>]   the lines below belong to it
 //   box|cell|pointcloud|raster <id> [level=<id>] [color=<hex>] [fill=<hex>] [box=x0,y0,z0,x1,y1,z1]
-//       [file=<path>] [in=<cell id>]   colors are the uint the host hands out (color RRGGBBTT, fill TTBBGGRR);
+//       [file=<path>] [in=<cell id>]   colors are the uint the host hands out (TTBBGGRR);
 //       no level= means LevelId.Invalid; file= (point cloud, raster) becomes the Description; in= makes a cell child
 //   ref <id> file=<design> [model=<name>] [logical=<name>] [displayed=0] [at=x,y,z]   a reference
 //   view <number> <name> [model=<name>] [active] [eye=x,y,z target=x,y,z up=x,y,z lens=<degrees>]   eye= turns the camera on;

@@ -19,12 +19,12 @@ namespace Evvirel.Tests
 		const string Root = @"level 1 A
 level 2 B 0.5
 model Root 3d uor=1 origin=1000,2000,0
-box 1 level=1 color=ff000000 box=0,0,0,1000,1000,1000
-box 2 color=00ff0000 box=0,0,0,1000,1000,1000
-box 3 level=2 color=0000ff00 box=0,0,0,1000,1000,1000
+box 1 level=1 color=000000ff box=0,0,0,1000,1000,1000
+box 2 color=4013458b box=0,0,0,1000,1000,1000
+box 3 level=2 color=00ff0000 box=0,0,0,1000,1000,1000
 cell 4
-box 5 level=1 color=ff000000 box=0,0,0,10,10,10 in=4
-box 6 level=2 color=0000ff00 box=0,0,0,10,10,10 in=4
+box 5 level=1 color=000000ff box=0,0,0,10,10,10 in=4
+box 6 level=2 color=00ff0000 box=0,0,0,10,10,10 in=4
 pointcloud 7 file=pts.pts
 pointcloud 8 file=none.pts
 ref 9 file=b.dgn model=B logical=One at=2000,0,0
@@ -43,10 +43,10 @@ box 20 box=0,0,0,420,297,0
 			Directory.Delete(dir, true);
 		}
 
-		void Open(string folder, string b = B)
+		void Open(string folder, string b = B, string root = Root)
 		{
 			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, "root.dgn"), Root);
+			File.WriteAllText(Path.Combine(folder, "root.dgn"), root);
 			File.WriteAllText(Path.Combine(folder, "b.dgn"), b);
 			File.WriteAllText(Path.Combine(folder, "pts.pts"), "2\n1 2 3\n4 5 6 100\n");
 			Utilities.ComApp.OpenDesignFile(Path.Combine(folder, "root.dgn"), false, MsdV7Action.AskUser);
@@ -100,8 +100,9 @@ box 20 box=0,0,0,420,297,0
 			Run();
 			var lines = Read("parts/0.txt").Split('\n').Select(l => l.Split('\t')).ToArray();
 			Assert.Equal(new[] { "A: DisplayableElement 1", "B: DisplayableElement 3", "B: CellHeaderElement 4", "DisplayableElement 2" }, lines.Where(w => w[0] == "node").Select(w => w[2]));
-			// level B's transparency for an opaque color; the cell's two children are two surfaces
+			// TBGR colors (red in the low byte); level B's transparency for an opaque color; the cell's two children are two surfaces
 			Assert.Contains(lines, w => w[0] == "material" && w[6] == "1" && w[8] == "0.5");
+			Assert.Contains(lines, w => w[0] == "material" && string.Join(" ", w.Skip(4).Take(5)) == "0.5450981 0.2705882 0.07450981 0 0.2509804");
 			Assert.Equal("s\t0\t12\t0\t12\t12\t0", Read("parts/0.txt").Split('\n').Where(l => l.StartsWith("s\t")).ElementAt(2));
 		}
 
@@ -114,6 +115,17 @@ box 20 box=0,0,0,420,297,0
 			var cloud = Read("parts/1.txt").Split('\n');
 			Assert.Equal("1", cloud.First(l => l.StartsWith("mesh")).Split('\t')[4]);
 			Assert.Equal("p\t0.001\t0.002\t0.003\t0.004\t0.005\t0.006", cloud.First(l => l.StartsWith("p")));
+		}
+
+		[Fact]
+		public void ARepeatedCloudLeavesTheNextCloudAndThePaths()
+		{
+			Open(Path.Combine(dir, "d"), B, Root.Replace("pointcloud 8 file=none.pts", "pointcloud 12 file=pts.pts\npointcloud 13 file=b.pts"));
+			File.Copy(Path.Combine(dir, "d", "pts.pts"), Path.Combine(dir, "d", "b.pts"));
+			var paths = MicroStationLinkMerger.GetMergeData().models.Select(m => string.Join("/", m.path)).ToArray();
+			Run();
+			Assert.Equal(new[] { "root.dgn", "pts.pts", "pts.pts", "b.pts", "One, b.dgn", "Two, b.dgn" }, Parts().Select(p => p[5].Replace("PointCloudsForModel ", "")));
+			Assert.Equal(paths, CadMergeData.Deserialize(File.ReadAllBytes(Path.Combine(Project, "merge.bin"))).models.Select(m => string.Join("/", m.path)));
 		}
 
 		[Fact]
