@@ -20,8 +20,6 @@ namespace DorviLin
 		public readonly AppMasterClient appMaster;
 		readonly Dictionary<int, AppMirrorClient> peers = new Dictionary<int, AppMirrorClient>();
 		readonly ManualResetEvent welcomed = new ManualResetEvent(false);
-		// AppCadMasterClient.onViewerChangeProject; it is not virtual there, so found by name.
-		readonly Action<AppViewerMirrorClient, ProjectRef, int> onViewerChangeProject;
 		TcpClient tcp;
 		Stream stream;
 		volatile bool connected;
@@ -31,9 +29,6 @@ namespace DorviLin
 			Singleton = this;
 			this.appMaster = appMaster;
 			appMaster.client = this;
-			var method = appMaster.GetType().GetMethod("onViewerChangeProject", new[] { typeof(AppViewerMirrorClient), typeof(ProjectRef), typeof(int) });
-			if (method != null)
-				onViewerChangeProject = (Action<AppViewerMirrorClient, ProjectRef, int>)Delegate.CreateDelegate(typeof(Action<AppViewerMirrorClient, ProjectRef, int>), appMaster, method);
 		}
 
 		public bool IsConnected => connected;
@@ -235,7 +230,7 @@ namespace DorviLin
 			if (readyChanged)
 				viewer.OnGuiReadyChaged?.Invoke(viewer.isGuiReady);
 			if (projectChanged)
-				onViewerChangeProject?.Invoke(viewer, viewer.projectRef, viewer.projectPositioning);
+				(appMaster as AppCadMasterClient)?.onViewerChangeProject(viewer, viewer.projectRef, viewer.projectPositioning);
 		}
 
 		// A peer went: every RPC object drops what waits on it, then the master hears of it.

@@ -19,7 +19,6 @@ namespace Evvirel.Tests
 		{
 			public readonly BlockingCollection<string> got = new BlockingCollection<string>();
 			public readonly RPC.LockHost locks = new RPC.LockHost();
-			public (AppViewerMirrorClient, ProjectRef, int) changed;
 
 			public App(int port) : base(new AppConfig { port = port }) { }
 
@@ -41,8 +40,6 @@ namespace Evvirel.Tests
 			}
 
 			public void rpcTaskLock(AppCommon from, byte[] data, Action<byte[]> answer, ProgressAsyncInterface progress) => locks.requestLock(from, () => answer(null), progress);
-
-			public void onViewerChangeProject(AppViewerMirrorClient viewer, ProjectRef projectRef, int positioning) => changed = (viewer, projectRef, positioning);
 		}
 
 		readonly ServiceRouter router = new ServiceRouter(0);
@@ -175,8 +172,7 @@ namespace Evvirel.Tests
 			mirror.OnGuiReadyChaged += r => ready.TrySetResult(r);
 			cv.PostInfo(true, new ProjectRef { bucketName = "b", filePath = "f" }, 3);
 			Assert.True(Wait(ready));
-			Until(() => a.changed.Item1);
-			Assert.Equal((mirror, "f", 3), (a.changed.Item1, a.changed.Item2.filePath, a.changed.Item3));
+			Assert.Equal(("f", 3), (mirror.projectRef.filePath, mirror.projectPositioning));
 		}
 	}
 }
