@@ -265,6 +265,7 @@ namespace DorviLin
                 }
 
                 Process cadProcess = Process.GetCurrentProcess();
+                linkedViewerWaitLoading = true;
 
                 // The CAD main window handle is sent so the master can pair the viewer with this
                 // window.
@@ -674,16 +675,26 @@ namespace DorviLin
         }
 
         /// <summary>
-        /// A null reply or a negative process id leaves previewGenIsLoading set. Later jobs are
-        /// then only queued and no new activation is requested.
+        /// A null reply or a negative process id clears previewGenIsLoading, so a later job asks
+        /// again, and answers a pending wait as CmdWaitPreview does with no generator.
         /// </summary>
         private void ActivatePreviewGenerator()
         {
+            Action notFound = () =>
+            {
+                lock (this.previewLock)
+                {
+                    this.previewGenIsLoading = false;
+                    if (this.callbackAfterWait != null)
+                        this.CmdWaitPreview(this.callbackAfterWait);
+                }
+            };
             ServiceClient.Singleton.appMaster.rpc.request(ServiceClient.Singleton.appMaster.appShare, 
                 "rpcRequestPreviewGenerator", null, (res, _data) =>
                 {
                     if (_data == null)
                     {
+                        notFound();
                         return;
                     }
 
@@ -691,6 +702,7 @@ namespace DorviLin
                     var remotePID = mArgInt.val;
                     if (remotePID < 0)
                     {
+                        notFound();
                         return;
                     }
 
@@ -1422,7 +1434,7 @@ namespace DorviLin
             {
                 foreach (var rSubKeyName in rKey.GetSubKeyNames())
                 {
-                    var rSubKey = rKey.OpenSubKey(rSubKeyName);
+                    using var rSubKey = rKey.OpenSubKey(rSubKeyName);
                     if (rSubKey != null)
                     {
                         string s = rSubKey.GetValue(regValueLocation) as string;
@@ -1492,10 +1504,8 @@ namespace DorviLin
             {
                 // The key is opened writable and created if missing. Writing only to the current
                 // user hive avoids needing machine-wide rights.
-                var rKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rootKeyName, true);
-                if (rKey == null)
-                    rKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(rootKeyName);
-                var rSubKey = rKey.CreateSubKey(subkey);
+                using var rKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rootKeyName, true) ?? Microsoft.Win32.Registry.CurrentUser.CreateSubKey(rootKeyName);
+                using var rSubKey = rKey.CreateSubKey(subkey);
                 if (rSubKey != null)
                 {
                     rSubKey.SetValue(regValueLocation, app_path);

@@ -201,7 +201,7 @@ namespace DorviLin
 
 			public void OnCompleted(Action continuation)
 			{
-				Volatile.Write(ref this.continuation, continuation);
+				Interlocked.Exchange(ref this.continuation, continuation);
 				if (IsCompleted)
 					Continue();
 			}
@@ -501,7 +501,7 @@ namespace DorviLin
 					return false;
 
 				TaskRequest task = null;
-				lock (this)
+				lock (rpc)
 				{
 					if (!rpc.taskRequestMap.TryGetValue(marker, out task))
 						return false;
@@ -562,7 +562,7 @@ namespace DorviLin
 					return false;
 
 				RPC.Task task = null;
-				lock (this)
+				lock (rpc)
 				{
 					if (!rpc.taskMap.TryGetValue(task_key, out task))
 						return false;
@@ -606,7 +606,7 @@ namespace DorviLin
 
 		private string taskKey(Router.Msg msg, MsgRPC msgRPC)
 		{
-			return msgRPC.method + msg.src_peer_id + msgRPC.marker;
+			return msgRPC.method + "/" + msg.src_peer_id + "/" + msgRPC.marker;
 		}
 
 		private void onTaskRequest(AppCommon from, Router.Msg msg, MsgRPC msgRPC, bool asPipe)
@@ -696,6 +696,7 @@ namespace DorviLin
 					_msgRPC.result = (int)Result.Dublicate;
 					var _msg = makeMsg(_msgRPC);
 					owner.Post(_msg);
+					return;
 				}
 
 				Action<byte[]> answer = data =>

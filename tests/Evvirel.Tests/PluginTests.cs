@@ -171,6 +171,7 @@ namespace Evvirel.Tests
 			fx.share.viewerId = fx.viewer.PeerID;
 			fx.Viewer(false, "p1");
 			fx.cad.PostMarker(new SMarkerApi { marker = new SMarker() }, null);
+			fx.cad.PostMarker(new SMarkerApi { marker = new SMarker() }, null);  // waits on the same request
 			Until(() => fx.share.got.Count(g => g.name == "rpcRequestLinkViewer") == 3);
 			Assert.DoesNotContain(fx.viewer.got, g => g.name == "rpcMarker");
 			fx.Viewer(true, "p1");
@@ -178,6 +179,7 @@ namespace Evvirel.Tests
 			fx.Keyin("evvirel activate");
 			fx.viewer.Next("rpcActivateMarkers");
 			Assert.DoesNotContain(fx.viewer.got, g => g.name == "rpcMarker");
+			Assert.Equal(3, fx.share.got.Count(g => g.name == "rpcRequestLinkViewer"));
 		}
 
 		[Fact]
@@ -221,6 +223,12 @@ namespace Evvirel.Tests
 		{
 			var gen = new Peer(fx.router.Port, AppCommon.KindPreviewGen);
 			fx.cad.CmdRequestPreview("a.dwfx", "a.png");
+			// the share names no generator: the wait returns and the next job asks again
+			var none = new System.Threading.ManualResetEventSlim();
+			fx.cad.CmdWaitPreview(none.Set);
+			Until(() => fx.share.previewGen)(MsgArgInt.SerializeToBytes(new MsgArgInt { val = -1 }));
+			Assert.True(none.Wait(10000));
+			fx.share.previewGen = null;
 			fx.cad.CmdRequestConvertDwfToPdf("b.dwf", "b.pdf", "b.png");
 			var waited = new System.Threading.ManualResetEventSlim();
 			fx.cad.CmdWaitPreview(waited.Set);

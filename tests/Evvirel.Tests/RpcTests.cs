@@ -130,6 +130,27 @@ namespace Evvirel.Tests
 		}
 
 		[Fact]
+		public void TasksOfTwoPeersStayApartWhereIdAndMarkerReadAlike()
+		{
+			// a (peer 1) with its task marker 10 and peer 11 with its marker 0
+			for (int i = 0; i < 10; i++)
+				bAtA.rpc.task(bAtA, "rpcTaskHalf", null, (res, data) => { }, null);
+			App c = null;
+			ServiceClient cc = null;
+			for (int id = 3; id <= 11; id++)
+				cc = Connect(c = new App(router.Port));
+			Assert.Equal(11, c.PeerID);
+			var bAt11 = Until(() => cc.GetApp(b.PeerID) as AppMirrorClient);
+			var answers = new[] { new TaskCompletionSource<(RPC.Result, string)>(), new TaskCompletionSource<(RPC.Result, string)>() };
+			var progress = new[] { new RPC.ProgressAsync(null), new RPC.ProgressAsync(null) };
+			bAtA.rpc.task(bAtA, "rpcTaskHalf", null, (res, data) => answers[0].TrySetResult((res, S(data))), progress[0]);
+			bAt11.rpc.task(bAt11, "rpcTaskHalf", null, (res, data) => answers[1].TrySetResult((res, S(data))), progress[1]);
+			progress[1].CancelRequest();
+			Assert.Equal((RPC.Result.Ok, "canceled"), Wait(answers[1]));
+			Assert.False(answers[0].Task.IsCompleted);
+		}
+
+		[Fact]
 		public void TaskPipesCarryDataBothWays()
 		{
 			var back = new TaskCompletionSource<string>();
