@@ -83,7 +83,7 @@ namespace Evvirel
             double main_model_scale = m_model.GetDgnModel().GetModelInfo().UorPerSub * scale;
 
 
-            trans.Orig = new vim.Vector3d(-origin.X / main_model_scale, -origin.Y / main_model_scale, origin.Z / main_model_scale);
+            trans.Orig = new vim.Vector3d(-origin.X / main_model_scale, -origin.Y / main_model_scale, -origin.Z / main_model_scale);
 
             var mergeData = MicroStationLinkMerger.GetLeafModelMergeData(new DGNPair(m_model, null, null), _currentItemPath, false);
             var scene = project.CreateScenePart(doc_id, cad_model_name, CurrentScenePart?.Node, trans, cad_model_name, mergeData, 
@@ -213,6 +213,9 @@ namespace Evvirel
                 catch (Exception e)
                 {
                     amazon.lib.Log.Write("Exception occured during the export: {0}", e.ToString());
+                    // The partial project is cleaned up and the error is the export's result.
+                    isCanceled = true;
+                    pb?.End(new amazon.lib.ResultInfo(amazon.lib.Result.Error, e.Message, null), null);
                 }
                 finally
                 {
@@ -220,8 +223,9 @@ namespace Evvirel
                     // wait completes and Close still commits or cleans up the project; pb may
                     // already be null here after a cancel.
                     Previews_WaitUntilFinished(pb);
-                    // Close receives the cancel flag read right after Start, so a cancel made
-                    // later during thumbnails or sheets does not turn the commit into a cleanup.
+                    // Close receives the cancel flag read right after Start (or set by an
+                    // exception), so a cancel made later during thumbnails or sheets does not turn
+                    // the commit into a cleanup.
                     ex.Close(isCanceled);
                 }
             }
@@ -364,11 +368,10 @@ namespace Evvirel
             {
                 Bentley.DgnPlatformNET.StatusInt stat = model.ReadAndLoadDgnAttachments(new Bentley.DgnPlatformNET.DgnAttachmentLoadOptions(true, true, true));
 
-                Bentley.DgnPlatformNET.DgnModelSections ret = m_model.IsFilled(Bentley.DgnPlatformNET.DgnModelSections.All);
+                Bentley.DgnPlatformNET.DgnModelSections ret = model.IsFilled(Bentley.DgnPlatformNET.DgnModelSections.All);
 
                 // Tests bits 2 and 4 of the filled-sections flags; any other combination skips
-                // this model's elements but still visits its attachments. The flags are read from
-                // the main model, not from the model passed in.
+                // this model's elements but still visits its attachments.
                 if (((int)ret & 6) != 0)
                 {
                     if(exportArgs.export_params.point_cloud && exportArgs.export_params.model3d)

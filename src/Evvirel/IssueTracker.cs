@@ -411,13 +411,14 @@ namespace Evvirel
             ViewInformation viewInfo = viewGroups.GetActive().GetViewInformation(viewNum);
 
             double eps = 0.001;
-            // Room for six planes of four doubles each; more than six sections in the request
-            // would index past the end of this array.
+            // Room for six planes of four doubles each, the sides of a section box; sections past
+            // the sixth are not applied.
             double[] planes = new double[6 * 4];
+            int count = Math.Min(section.Count, 6);
 
             if (section.Count > 0)
             {
-                for (int i = 0; i < section.Count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     planes[i * 4    ] = section[i].dist * scale;
                     // Components smaller than eps are written as exactly zero, so a normal of
@@ -439,7 +440,7 @@ namespace Evvirel
             // alive until ApplyClipPlanes returns.
             IntPtr helper = new IntPtr(viewInfo.GetNativeP());
 
-            ApplyClipPlanes(planes, section.Count, helper);
+            ApplyClipPlanes(planes, count, helper);
         }
     }
 }

@@ -216,10 +216,8 @@ namespace Evvirel
             if (File.Exists(texture_path))
             {
                 path = texture_path;
-                // The texture ID hashes only the file name, so two files with the same name in
-                // different folders share an ID. string.GetHashCode is not stable across runtimes,
-                // so the ID may change between processes.
-                Id = vimexp.Utils.IntToGUID((uint)Path.GetFileName(path).GetHashCode());
+                // The texture ID hashes the full path with the project's stable hash.
+                Id = vimexp.Utils.IntToGUID((uint)vim.Hash.Long(Path.GetFullPath(path)));
             }
         }
     }

@@ -19,7 +19,7 @@ namespace Evvirel
 			var model = Session.Instance.GetActiveDgnModel();
 			var info = model.GetModelInfo();
 			double s = info.UorPerSub * new SceneDesc(model).m_scale;
-			origin = new Vector3d(-info.GlobalOrigin.X / s, -info.GlobalOrigin.Y / s, info.GlobalOrigin.Z / s);
+			origin = new Vector3d(-info.GlobalOrigin.X / s, -info.GlobalOrigin.Y / s, -info.GlobalOrigin.Z / s);
 			return s;
 		}
 

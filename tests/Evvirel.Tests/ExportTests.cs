@@ -18,7 +18,7 @@ namespace Evvirel.Tests
 	{
 		const string Root = @"level 1 A
 level 2 B 0.5
-model Root 3d uor=1 origin=1000,2000,0
+model Root 3d uor=1 origin=1000,2000,3000
 box 1 level=1 color=000000ff box=0,0,0,1000,1000,1000
 box 2 color=4013458b box=0,0,0,1000,1000,1000
 box 3 level=2 color=00ff0000 box=0,0,0,1000,1000,1000
@@ -52,11 +52,13 @@ box 20 box=0,0,0,420,297,0
 			Utilities.ComApp.OpenDesignFile(Path.Combine(folder, "root.dgn"), false, MsdV7Action.AskUser);
 		}
 
-		void Run(Action<vib.ProgressAsyncInterface> update = null)
+		amazon.lib.ResultInfo Run(Action<vib.ProgressAsyncInterface> update = null)
 		{
 			new ServiceClient(new AppCadMasterClient(new AppConfig()));
 			var args = new ExportArgs { project_path = Project, export_params = new ExportArgs.ExportParams { model3d = true, sheets = true, point_cloud = true } };
-			Export.DoExport(args, new ProgressBar(new RPC.ProgressAsync(update) { Threshold = -1 }));
+			var pb = new ProgressBar(new RPC.ProgressAsync(update) { Threshold = -1 });
+			Export.DoExport(args, pb);
+			return pb.Result;
 		}
 
 		string Read(string file) => File.ReadAllText(Path.Combine(Project, file));
@@ -71,7 +73,7 @@ box 20 box=0,0,0,420,297,0
 			Run();
 			// the root part: no parent, moved by the global origin in scene units
 			var root = Parts()[0];
-			Assert.Equal(new[] { "-1", "root.dgn", "-1", "-2", "0" }, new[] { root[2], root[5], root[16], root[17], root[18] });
+			Assert.Equal(new[] { "-1", "root.dgn", "-1", "-2", "-3" }, new[] { root[2], root[5], root[16], root[17], root[18] });
 			Assert.Contains("Model\tRoot", Read("attributes.txt"));
 			Assert.Equal("sheet\t1\tS\tsheets/root-1.png\tsheets/root-1.pdf", Read("planes.txt").Trim());
 			Assert.StartsWith("plot root.dgn S", Read("sheets/root-1.dwf"));
@@ -139,6 +141,15 @@ box 20 box=0,0,0,420,297,0
 			});
 			Assert.False(Directory.Exists(Project));
 			Assert.False(Directory.Exists(Project + ".new"));
+		}
+
+		[Fact]
+		public void AFailedExportIsAnErrorAndLeavesNoProject()
+		{
+			Open(Path.Combine(dir, "d"));
+			File.WriteAllText(Path.Combine(dir, "d", "pts.pts"), "x y z\n1 2 3\n");
+			Assert.Equal(amazon.lib.Result.Error, Run()?.result);
+			Assert.False(Directory.Exists(Project));
 		}
 
 		[Fact]

@@ -88,8 +88,8 @@ namespace Evvirel.Tests
 		{
 			var marker = new SMarkerApi { marker = new SMarker { camera = Camera(1), planes = Planes } };
 			Assert.Equal(1, SMarkerApi.Deserialize(fx.Request("rpcRequestMarker", SMarkerApi.SerializeToBytes(marker))).marker.camera.eye.x);
-			// scene metres + origin (-0.1,-0.2,0.3) at 10000 UORs a metre; the plane's normal turned by IssueTracker
-			Assert.Equal("11000,22000,27000 1: 20000 0,0,-1", View());
+			// scene metres + origin (-0.1,-0.2,-0.3) at 10000 UORs a metre; the plane's normal turned by IssueTracker
+			Assert.Equal("11000,22000,33000 1: 20000 0,0,-1", View());
 		}
 
 		[Fact]
@@ -120,9 +120,11 @@ namespace Evvirel.Tests
 		public void SwitchbackSetsCameraClipPlanesAndSelectsInModelAndReferences()
 		{
 			var entities = new List<Entity> { new Entity { AuthoringToolId = "101" }, new Entity { AuthoringToolId = "501" } };
-			var from3d = From3d_Request.SerializeToBytes(new From3d_Request { CommonArgs = new CommonArgs { Camera = Camera(1), SectionCuts = Planes }, Selected = entities });
+			// a section box has six sides: a seventh cut is left out
+			var cuts = Enumerable.Repeat(Planes[0], 7).ToList();
+			var from3d = From3d_Request.SerializeToBytes(new From3d_Request { CommonArgs = new CommonArgs { Camera = Camera(1), SectionCuts = cuts }, Selected = entities });
 			Assert.True(Ok(fx.Request("RpcRequest_Switchback_From3d", from3d)));
-			Assert.Equal("11000,22000,27000 1: 20000 0,0,-1", View());
+			Assert.Equal("11000,22000,33000 6: 20000 0,0,-1", View());
 			var selected = new List<long>();
 			for (var e = Utilities.ComApp.ActiveDesignFile.DefaultModelReference.GetSelectedElements(); e.MoveNext();)
 				selected.Add(e.Current.ID);
@@ -146,7 +148,7 @@ namespace Evvirel.Tests
 		{
 			var request = GetTransform_Request.SerializeToBytes(new GetTransform_Request { Positioning = 1 });
 			var t = GetTransform_Response.Deserialize(fx.Request("RpcRequest_TransformProvider_GetTransformForPositioning", request)).Transform;
-			Assert.Equal(new[] { 1e-4, 0, 0, 0, 1e-4, 0, 0, 0, 1e-4, -0.1, -0.2, 0.3 }, t);
+			Assert.Equal(new[] { 1e-4, 0, 0, 0, 1e-4, 0, 0, 0, 1e-4, -0.1, -0.2, -0.3 }, t);
 		}
 
 		[Fact]
