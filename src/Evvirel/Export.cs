@@ -31,9 +31,9 @@ namespace Evvirel
         internal static extern int iSPointCloudFileExist(IntPtr elementRef);
 
 
-        private Export(vim.ExportArgs axport_args)
+        private Export(vim.ExportArgs export_args)
         {
-            exportArgs = axport_args;
+            exportArgs = export_args;
             m_model = Bentley.MstnPlatformNET.Session.Instance.GetActiveDgnModel();
             instance = this;
         }
@@ -159,7 +159,7 @@ namespace Evvirel
         private string GetDocId(Bentley.DgnPlatformNET.DgnModel model)
         {
             var full_path = model.GetDgnFile().GetFileName();
-            var docIdStr = Path.GetFileNameWithoutExtension(Utils.RemoveIllegalCharters(full_path)) + model.GetModelId();
+            var docIdStr = Path.GetFileNameWithoutExtension(Utils.RemoveIllegalCharacters(full_path)) + model.GetModelId();
 
             vim.Hash.State64 htmp = vim.Hash.Reset();
             htmp.Update(docIdStr);
@@ -204,7 +204,7 @@ namespace Evvirel
 
                     if (export_args.export_params.sheets && !isCanceled)
                     {
-                        BenlteySheets sheets = new BenlteySheets(pb);
+                        BentleySheets sheets = new BentleySheets(pb);
                         sheets.ExportSheets(planes, export_args.export_params);
                     }
 
@@ -266,7 +266,7 @@ namespace Evvirel
         /// one for the model itself, then the same for every displayed attachment that has a model.
         /// Passing 0 resets the list of visited scene names, so only the top-level call may pass 0.
         /// </summary>
-        public uint GetElementsContInProject(uint element_count, Bentley.DgnPlatformNET.DgnModel model, string logic_name)
+        public uint GetElementsCountInProject(uint element_count, Bentley.DgnPlatformNET.DgnModel model, string logic_name)
         {
             if(element_count == 0)
                 m_logic_scenes_names = new List<string>();
@@ -298,7 +298,7 @@ namespace Evvirel
 
                     if (attach.GetDgnModel() != null && attach.IsDisplayed)
                     {
-                        element_count =  GetElementsContInProject(element_count, attach.GetDgnModel(), attach.LogicalName);
+                        element_count =  GetElementsCountInProject(element_count, attach.GetDgnModel(), attach.LogicalName);
                     }
                 }
 
@@ -307,7 +307,7 @@ namespace Evvirel
             {
                 // On an exception the count gathered so far is returned, so the bar maximum may be
                 // low but the export still runs.
-                SLog.Write("On GetElementsContInProject exception occurred: {0}", e.ToString());
+                SLog.Write("On GetElementsCountInProject exception occurred: {0}", e.ToString());
             }
 
             return element_count;
@@ -323,7 +323,7 @@ namespace Evvirel
             
             // The count is taken before the list of visited names is reset below, because the
             // counting pass fills that same list.
-            uint element_count = GetElementsContInProject(0, m_model, null);
+            uint element_count = GetElementsCountInProject(0, m_model, null);
 
             // The uint count is cast to int; a count above int.MaxValue would come out negative.
             pb.Maximum = (int)element_count;
@@ -409,14 +409,14 @@ namespace Evvirel
                 var coll = model.GetDgnAttachments();
                 // Attachment transforms are always built with a parent factor of 1, at every
                 // depth.
-                double uor_perent = 1;
+                double uor_parent = 1;
 
                 foreach (Bentley.DgnPlatformNET.DgnAttachment attach in coll)
                 {
                     if (pb.isCanceled)
                         return;
 
-                    if (AddAttcahmentAsScene(attach, uor_perent))
+                    if (AddAttachmentAsScene(attach, uor_parent))
                     {
                         // Only when a new scene was pushed is the recursion done and the scene
                         // popped, keeping the scene stack and the item path balanced.
@@ -508,7 +508,7 @@ namespace Evvirel
         /// Hidden attachments, attachments without a model, repeats and errors all return false and
         /// push nothing.
         /// </summary>
-        private bool AddAttcahmentAsScene(Bentley.DgnPlatformNET.DgnAttachment attach, double uor_perent)
+        private bool AddAttachmentAsScene(Bentley.DgnPlatformNET.DgnAttachment attach, double uor_parent)
         {
             try
             {
@@ -526,7 +526,7 @@ namespace Evvirel
 
                 attach.GetTransformToParent(out Bentley.GeometryNET.DTransform3d trans, false);
 
-                vim.Transform_d _trans = Utils.BentleyTansformToVIM_Transform(trans, att_model, uor_perent);
+                vim.Transform_d _trans = Utils.BentleyTransformToVIM_Transform(trans, att_model, uor_parent);
 
 
                 var pair = new DGNPair(att_model, attach, null);
@@ -576,7 +576,7 @@ namespace Evvirel
             }
             catch (Exception ee)
             {
-                SLog.Write("On AddAttcahmentAsScene exception occurred: {0}", ee.ToString());
+                SLog.Write("On AddAttachmentAsScene exception occurred: {0}", ee.ToString());
                 return false;
             }
         }
@@ -614,12 +614,12 @@ namespace Evvirel
                     pb.SetInfo(LocResources.Resources.CommittingScenes);
                 }
 
-                var resultClouse = project.Close(cancel, exportArgs.export_params.model3d);
+                var resultClose = project.Close(cancel, exportArgs.export_params.model3d);
             
                 // An earlier error from closing scenes takes precedence over the project close
                 // result.
-                if (result.IsOk && !resultClouse.IsOk)
-                    result = resultClouse;
+                if (result.IsOk && !resultClose.IsOk)
+                    result = resultClose;
                 
                 if (pb != null)
                     project.OnProgress -= new Action<float, string>(pb.updateCommitSceneMsg);

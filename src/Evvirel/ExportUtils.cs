@@ -17,7 +17,7 @@ namespace Evvirel
 			}
 		}
 
-		public static string RemoveIllegalCharters(string s)
+		public static string RemoveIllegalCharacters(string s)
 		{
 			return string.Concat(s.Split(Path.GetInvalidPathChars()));
 		}
@@ -34,7 +34,7 @@ namespace Evvirel
 		}
 
 		// An attachment's transform to its parent with the translation in scene units (times uorParent).
-		public static vim.Transform_d BentleyTansformToVIM_Transform(DTransform3d t, DgnModel model, double uorParent)
+		public static vim.Transform_d BentleyTransformToVIM_Transform(DTransform3d t, DgnModel model, double uorParent)
 		{
 			double s = new SceneDesc(model).data.scale * uorParent;
 			return new vim.Transform_d

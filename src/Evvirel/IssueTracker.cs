@@ -103,22 +103,22 @@ namespace Evvirel
                     var dgnFile = mref.GetDgnFile();
                     var fileName = Path.GetFileNameWithoutExtension(dgnFile.GetFileName());
 
-                    foreach (var sheet2 in dgnFile.GetModelIndexCollection())
+                    foreach (var sheet in dgnFile.GetModelIndexCollection())
                     {
-                        if (sheet2.ModelType != DgnModelType.Sheet)
+                        if (sheet.ModelType != DgnModelType.Sheet)
                         {
                             continue;
                         }
 
                         // Sheets are matched by model name only; the first match wins.
-                        if (sheet2.Name == mref.ModelName)
+                        if (sheet.Name == mref.ModelName)
                         {
                             result.Sheet = new SMarker.Sheet
                             {
-                                name = sheet2.Name,
-                                number = vib.Utils.GetValidFileName(sheet2.Id.ToString()),
-                                id = sheet2.Id,
-                                guid = Hash.Int(sheet2.Name + BenlteySheets.GetRelativePath(), 0).ToString(),
+                                name = sheet.Name,
+                                number = vib.Utils.GetValidFileName(sheet.Id.ToString()),
+                                id = sheet.Id,
+                                guid = Hash.Int(sheet.Name + BentleySheets.GetRelativePath(), 0).ToString(),
                                 viewScale = 1,
                                 aspect = 0.8f
                             };
@@ -145,9 +145,9 @@ namespace Evvirel
         /// </summary>
         static List<SearchProto.VisualOperation> CreateVisualOperations(SwitchbackLink switchbackLink)
         {
-            ISelectionStorageItemLIILSProviderFactory<SwitchbackLinkData, String> sssip = new ProviderFactory();
+            ISelectionStorageItemLIILSProviderFactory<SwitchbackLinkData, String> providerFactory = new ProviderFactory();
 
-            List<SearchProto.SelectionStorageItemLIILS> lstVertex = new List<SearchProto.SelectionStorageItemLIILS>();
+            List<SearchProto.SelectionStorageItemLIILS> storageItems = new List<SearchProto.SelectionStorageItemLIILS>();
 
             try
             {
@@ -163,10 +163,10 @@ namespace Evvirel
                 while (elements.MoveNext())
                 {
                     // Element IDs are taken from the default model reference only.
-                    lstVertex.Add(sssip.From(switchbackLinkData, elements.Current.ID.ToString()).Get());
+                    storageItems.Add(providerFactory.From(switchbackLinkData, elements.Current.ID.ToString()).Get());
                 }
 
-                SearchProto.SelectionStorageItemsLIILS selectionItems = new SearchProto.SelectionStorageItemsLIILS { items = lstVertex };
+                SearchProto.SelectionStorageItemsLIILS selectionItems = new SearchProto.SelectionStorageItemsLIILS { items = storageItems };
        
                 byte[] _storage = SearchProto.SelectionStorageItemsLIILS.SerializeToBytes(selectionItems);
 
@@ -185,7 +185,7 @@ namespace Evvirel
                                         storage_slot = new SearchProto.SelectionStorageSlot
                                         {
                                             storage_format = (int)SearchProto.SelectionStorageSlot.StorageFormat.FORMAT_SELECTION_BIN_LIILS2,
-                                            count = lstVertex.Count,
+                                            count = storageItems.Count,
                                             storage = _storage,
                                             storage_hash = (long)Hash.Long(_storage)
                                         }
@@ -234,7 +234,7 @@ namespace Evvirel
             model.ReadAndLoadDgnAttachments(new DgnAttachmentLoadOptions(true, true, false));
             DgnAttachmentCollection dgnAttachments = model.GetDgnAttachments();
             DgnFile dgnFile = model.GetDgnFile();
-            String currnet_dgn_file_path = dgnFile.GetFileName();
+            String current_dgn_file_path = dgnFile.GetFileName();
             files.Add(Path.GetFileName(dgnFile.GetFileName()));
 
             // find sheet
@@ -250,9 +250,9 @@ namespace Evvirel
                     Bentley.Interop.MicroStationDGN.Application application = Utilities.ComApp;
                     // Opening the design file replaces the active design file, so the method
                     // returns right after activating the sheet model.
-                    Bentley.Interop.MicroStationDGN.DesignFile ddd = application.OpenDesignFile(currnet_dgn_file_path, true, Bentley.Interop.MicroStationDGN.MsdV7Action.AskUser);
+                    Bentley.Interop.MicroStationDGN.DesignFile designFile = application.OpenDesignFile(current_dgn_file_path, true, Bentley.Interop.MicroStationDGN.MsdV7Action.AskUser);
 
-                    ddd.Models[modelIndex.Name].Activate();
+                    designFile.Models[modelIndex.Name].Activate();
 
                     return true;
                 }
@@ -288,7 +288,7 @@ namespace Evvirel
 
                 // The camera is applied first because its return value is the unit scale that the
                 // section distances are multiplied by.
-                double linearUnit = ViewPoints.SetCameraPositio(request.CommonArgs.Camera, viewInfo);
+                double linearUnit = ViewPoints.SetCameraPosition(request.CommonArgs.Camera, viewInfo);
 
                 // Section cuts and selection are applied only when the request has a camera and
                 // there is an active model.

@@ -37,7 +37,7 @@ namespace Evvirel
 			return Session.Instance.GetActiveDgnFile().GetViewGroups().GetActive().GetViewInformation(IssueTracker.GetActiveViewNumber());
 		}
 
-		public static double SetCameraPositio(SMarker.Camera camera, ViewInformation viewInfo)
+		public static double SetCameraPosition(SMarker.Camera camera, ViewInformation viewInfo)
 		{
 			double s = Scale(out var o);
 			DPoint3d Uor(Vector3 p) => new DPoint3d((p.x - o.x) * s, (p.y - o.y) * s, (p.z - o.z) * s);

@@ -10,11 +10,11 @@ namespace Evvirel
 	/// Plots each sheet model of the active design file and of its references (each file once) into
 	/// the project's sheets folder and asks the preview generator for its PDF and preview.
 	/// </summary>
-	public class BenlteySheets
+	public class BentleySheets
 	{
 		readonly ProgressBar pb;
 
-		public BenlteySheets(ProgressBar pb)
+		public BentleySheets(ProgressBar pb)
 		{
 			this.pb = pb;
 		}
