@@ -128,7 +128,6 @@ namespace Evvirel
         public static string GetSceneName(Bentley.DgnPlatformNET.DgnModel model, Bentley.DgnPlatformNET.DgnAttachment attach)
         {
             var full_path = model.GetDgnFile().GetFileName();
-            var docIdStr = model.GetModelId().ToString();
 
             full_path = string.Concat(full_path.Split(Path.GetInvalidPathChars()));
 
@@ -161,9 +160,6 @@ namespace Evvirel
             var full_path = model.GetDgnFile().GetFileName();
             var docIdStr = Path.GetFileNameWithoutExtension(Utils.RemoveIllegalCharacters(full_path)) + model.GetModelId();
 
-            vim.Hash.State64 htmp = vim.Hash.Reset();
-            htmp.Update(docIdStr);
-
             return vim.Hash.Long(docIdStr).ToString();
         }
 
@@ -188,7 +184,7 @@ namespace Evvirel
                     // handed to the project only after all exports finish.
                     VSHEETS planes = new VSHEETS(ex.project);
 
-                    Bentley.DgnPlatformNET.ViewInformation viewInfo = ViewPoints.ExportViewPoints(export_args.export_params, planes, 0);
+                    ViewPoints.ExportViewPoints(export_args.export_params, planes, 0);
 
                     ex.Start();
 
@@ -283,7 +279,7 @@ namespace Evvirel
 
                 // Attachments must be loaded before GetDgnAttachments returns their models; the
                 // status is ignored.
-                Bentley.DgnPlatformNET.StatusInt stat = model.ReadAndLoadDgnAttachments(new Bentley.DgnPlatformNET.DgnAttachmentLoadOptions(true, true, true));
+                model.ReadAndLoadDgnAttachments(new Bentley.DgnPlatformNET.DgnAttachmentLoadOptions(true, true, true));
 
 
                 m_logic_scenes_names.Add(sceneName);
@@ -330,8 +326,6 @@ namespace Evvirel
 
             m_logic_scenes_names = new List<string>();
 
-            string sceneNameRoot = GetSceneName(m_model, null);
-
             ExportHierarchy(m_model, pb);
         }
 
@@ -366,7 +360,7 @@ namespace Evvirel
         {
             if (model != null && model.Is3d)
             {
-                Bentley.DgnPlatformNET.StatusInt stat = model.ReadAndLoadDgnAttachments(new Bentley.DgnPlatformNET.DgnAttachmentLoadOptions(true, true, true));
+                model.ReadAndLoadDgnAttachments(new Bentley.DgnPlatformNET.DgnAttachmentLoadOptions(true, true, true));
 
                 Bentley.DgnPlatformNET.DgnModelSections ret = model.IsFilled(Bentley.DgnPlatformNET.DgnModelSections.All);
 
@@ -381,7 +375,6 @@ namespace Evvirel
                     {
 
                         var level_cache = model.GetLevelCache();
-                        uint level_count = level_cache.GetLevelCount();
 
                         foreach (var level in level_cache.GetHandles())
                         {
@@ -449,8 +442,6 @@ namespace Evvirel
                 {
 
                     var pointModelName = GetPointCloudSceneName(pq.DgnModel, pq);
-                    vim.Hash.State64 htmp = vim.Hash.Reset();
-                    htmp.Update(pointModelName);
                     var pointDocId = vim.Hash.Long(pointModelName).ToString();
 
                     vim.Transform_d transformPC = vim.Transform_d.CreateIdentity();
@@ -470,7 +461,7 @@ namespace Evvirel
                         mergeData = MicroStationLinkMerger.GetLeafModelMergeData(pair, _currentItemPath, false);
                         _currentItemPath.Pop();
 
-                        var ss1 = project.CreateScenePart(pointDocId, pointModelName, CurrentScenePart?.Node, 
+                        project.CreateScenePart(pointDocId, pointModelName, CurrentScenePart?.Node, 
                                                              transformPC, pointModelName, mergeData, 
                                                             ((storage, nodeId) => nodesEntities.ExportEntityAttributesPQ(nodeId, pq.DgnModel, pq)), 
                                                             false, null, false, null);
@@ -518,7 +509,7 @@ namespace Evvirel
                     return false;
 
                 vim.CadModelMergeData mergeData = null;
-                Bentley.DgnPlatformNET.StatusInt stat = att_model.FillSections(Bentley.DgnPlatformNET.DgnModelSections.All);
+                att_model.FillSections(Bentley.DgnPlatformNET.DgnModelSections.All);
 
                 string sceneName = GetSceneName(att_model, attach);
 
@@ -548,7 +539,7 @@ namespace Evvirel
                     // remove this entry.
                     _currentItemPath.Pop();
 
-                    var ss1 = project.CreateScenePart(docid_str, sceneName, CurrentScenePart?.Node,
+                    project.CreateScenePart(docid_str, sceneName, CurrentScenePart?.Node,
                                                          _trans, sceneName, mergeData,
                                                         ((storage, nodeId) => nodesEntities.ExportEntityAttributes(nodeId, att_model, attach)),
                                                         false, null, false, null);

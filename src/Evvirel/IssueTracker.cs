@@ -101,7 +101,6 @@ namespace Evvirel
                 else if (mref.ModelType == DgnModelType.Sheet)
                 {
                     var dgnFile = mref.GetDgnFile();
-                    var fileName = Path.GetFileNameWithoutExtension(dgnFile.GetFileName());
 
                     foreach (var sheet in dgnFile.GetModelIndexCollection())
                     {
@@ -336,8 +335,6 @@ namespace Evvirel
         /// </summary>
         private static Bentley.Interop.MicroStationDGN.Element FindReferenceModel2(Int64 id, Bentley.Interop.MicroStationDGN.ModelReference model, HashSet<String> seen_models)
         {
-            Bentley.Interop.MicroStationDGN.Application MApp = Utilities.ComApp;
-
             Bentley.Interop.MicroStationDGN.Element elem = null;
             try
             {
@@ -386,7 +383,6 @@ namespace Evvirel
                 {
                     if (seen_models.Add(attachment.AttachFileName))
                     {
-                        Bentley.DgnPlatformNET.Elements.Element boundary = model.FindElementById(attachment.GetElementId());
                         elem = FindReferenceModel(id, attachment.GetDgnModel(), seen_models, path);
 
                         if (elem != null)
@@ -405,7 +401,7 @@ namespace Evvirel
     
             // The view number is read again here rather than passed in, so it has to match the
             // view the camera was set on in OpMarkerView.
-            viewNum = viewNum = GetActiveViewNumber();
+            viewNum = GetActiveViewNumber();
 
             ViewGroupCollection viewGroups = Session.Instance.GetActiveDgnFile().GetViewGroups();  
             ViewInformation viewInfo = viewGroups.GetActive().GetViewInformation(viewNum);

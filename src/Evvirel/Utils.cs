@@ -195,8 +195,6 @@ namespace Evvirel
 
         public static CadMergeData GetMergeData()
         {
-            CadMergeData merge_data = new CadMergeData();
-
             var collector = new MergeDataCollector(new DGNPair(Session.Instance.GetActiveDgnModel(), null));
             return collector.Collect();
         }
@@ -239,7 +237,7 @@ namespace Evvirel
         /// </summary>
         public MaterialDesc()
         {
-            data.name = String.Format("test material");
+            data.name = "test material";
             data.diffuse_color = new Vector3 { x = 0.8f, y = 0.8f, z = 0.8f };
             data.glossness = 0.9f;
 
@@ -291,7 +289,7 @@ namespace Evvirel
                 if (materialExt != null)
                 {
                     ProjectionAttachmentType projectionAttachmentType = materialExt.FindMaterialProjection();
-                    Bentley.DgnPlatformNET.Material material = materialExt.FindMaterialAttachment(element.DgnModelRef);
+                    materialExt.FindMaterialAttachment(element.DgnModelRef);
                     MaterialProjectionParameters projectionParams;
                     materialExt.GetMaterialProjectionParameters(projectionAttachmentType, MapUnits.Feet, out projectionParams);
                 }
@@ -352,8 +350,6 @@ namespace Evvirel
         public VSurface(MaterialDesc mat)
         {
             m_mat = mat;
-
-            SurfaceDef surface = new SurfaceDef();
         }
     }
 
@@ -430,7 +426,7 @@ namespace Evvirel
                     m_current_surface = new VSurface(mat);
                     // first_face is counted in triangles: 30 positions already present means the
                     // new surface starts at face 10.
-                    m_current_surface.first_face = m_current_surface.first_face = Positions.Count / 3;
+                    m_current_surface.first_face = Positions.Count / 3;
                     _skinMaterials.Add(mat);
                 }
             }

@@ -88,7 +88,6 @@ namespace Bentley.DgnPlatformNET
 	{
 		internal readonly List<LevelHandle> levels = new List<LevelHandle>();
 
-		public uint GetLevelCount() => (uint)levels.Count;
 		public IEnumerable<LevelHandle> GetHandles() => levels;
 		public LevelHandle GetLevel(LevelId id, bool flag) => levels.Find(l => l.LevelId == id);
 	}
@@ -288,7 +287,6 @@ namespace Bentley.DgnPlatformNET
 		public bool IsDisplayed => displayed;
 		public bool IsMissingFile => !File.Exists(path);
 		public DgnModel GetDgnModel() => model;
-		public ElementId GetElementId() => new ElementId { id = id };
 
 		public void GetTransformToParent(out DTransform3d t, bool flag)
 		{
