@@ -71,10 +71,10 @@ namespace DorviLin
                 if (_linkedViewer == value)
                     return;
                 if (_linkedViewer != null)
-                    _linkedViewer.OnGuiReadyChaged -= OnViewerGuiReadyChaged;
+                    _linkedViewer.OnGuiReadyChanged -= OnViewerGuiReadyChanged;
                 _linkedViewer = value;
                 if (_linkedViewer != null)
-                    _linkedViewer.OnGuiReadyChaged += OnViewerGuiReadyChaged;
+                    _linkedViewer.OnGuiReadyChanged += OnViewerGuiReadyChanged;
             }
         }
 
@@ -82,7 +82,7 @@ namespace DorviLin
         /// Flushes the single queued marker once the viewer GUI becomes ready. The field is cleared
         /// first so that the same marker is not posted twice.
         /// </summary>
-        private void OnViewerGuiReadyChaged(bool ready)
+        private void OnViewerGuiReadyChanged(bool ready)
         {
             if (ready && linkedWaitMarker != null)
             {
@@ -141,7 +141,7 @@ namespace DorviLin
                         linkedProjectRef = projectRef;
                         ProjectPositioning = projectPositioning;
                         // A waiting marker is sent only when the viewer GUI is ready. If it is not
-                        // ready, the marker stays queued and OnViewerGuiReadyChaged delivers it
+                        // ready, the marker stays queued and OnViewerGuiReadyChanged delivers it
                         // later.
                         if (viewer.isGuiReady)
                         {
@@ -286,8 +286,8 @@ namespace DorviLin
                             return;
                         }
 
-                        MsgArg mArgInt = MsgArg.Deserialize(_data);
-                        var remotePID = mArgInt.asInt.val;
+                        MsgArg respArg = MsgArg.Deserialize(_data);
+                        var remotePID = respArg.asInt.val;
                         if (remotePID < 0)
                         {
                             linkedViewerWaitLoading = false;
@@ -657,7 +657,7 @@ namespace DorviLin
             {
                 if (this.linkedPreviewGen != null && this.linkedPreviewGen.IsConnected)
                 {
-                    this.linkedPreviewGen.rpc.request("rpcWaitPreview", (byte[])null, (res, data) => answer());
+                    this.linkedPreviewGen.rpc.request("rpcWaitPreview", null, (res, data) => answer());
                     // The callback is kept after the request is sent. Every later drain of the
                     // queue therefore issues another rpcWaitPreview with the same callback.
                     this.callbackAfterWait = answer;
@@ -890,8 +890,8 @@ namespace DorviLin
                             isCmdBusy = false;
                             if (_data != null)
                             {
-                                MsgArg mArgInt = MsgArg.Deserialize(_data);
-                                var remotePID = mArgInt.asInt.val;
+                                MsgArg respArg = MsgArg.Deserialize(_data);
+                                var remotePID = respArg.asInt.val;
                                 CheckActiveViewer(remotePID);
                             }
                             SLog.Write("CmdExport end");
@@ -970,8 +970,8 @@ namespace DorviLin
                     {
                         if (_data != null)
                         {
-                            MsgArg mArgInt = MsgArg.Deserialize(_data);
-                            cancel = mArgInt.asBool.val;
+                            MsgArg respArg = MsgArg.Deserialize(_data);
+                            cancel = respArg.asBool.val;
                         }
                     }
                     evnt.Set();
@@ -992,15 +992,14 @@ namespace DorviLin
                 if (connected)
                 {
                     Process cadProcess = Process.GetCurrentProcess();
-                    var tArg = new MsgArg()
+                    var mArg = new MsgArg()
                     {
                         asUInt64 = new MsgArgUInt64() { val = (ulong)cadProcess.MainWindowHandle },
                         asBool = new MsgArgBool() { val = true }
                     };
                     // An optional project list limits the batch export. A null list leaves the
                     // field unset.
-                    tArg.asStrings = projectRef == null ? null : new MsgStrings { list = projectRef };
-                    var mArg = tArg;
+                    mArg.asStrings = projectRef == null ? null : new MsgStrings { list = projectRef };
                     rpc.request(appShare,
                         "rpcRequestExport",
                         MsgArg.SerializeToBytes(mArg),
@@ -1175,14 +1174,14 @@ namespace DorviLin
                 new Action(() =>
                 {
                     if (Evvirel.MarkersApp.Instance == null) return;
-                    List<string> ProjectRef = null;
+                    List<string> projectRef = null;
                     if (data != null)
                     {
                         MsgArg msgArg = MsgArg.Deserialize(data);
                         if (msgArg.asStrings?.list != null)
-                            ProjectRef = msgArg.asStrings.list;
+                            projectRef = msgArg.asStrings.list;
                     }
-                    (ServiceClient.Singleton.appMaster as AppCadMasterClient).CmdNight(ProjectRef);
+                    (ServiceClient.Singleton.appMaster as AppCadMasterClient).CmdNight(projectRef);
                 }
                 ));
         }
@@ -1428,7 +1427,7 @@ namespace DorviLin
         /// Returns the name of the first subkey whose location value matches the executable path,
         /// ignoring case. An empty string means there is no match or no key.
         /// </summary>
-        static string getClientRegestryName(Microsoft.Win32.RegistryKey rKey, string app_path)
+        static string getClientRegistryName(Microsoft.Win32.RegistryKey rKey, string app_path)
         {
             if (rKey != null)
             {
@@ -1463,11 +1462,11 @@ namespace DorviLin
             try
             {
                 var rKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rootKeyName);
-                var id = getClientRegestryName(rKey, app_path);
+                var id = getClientRegistryName(rKey, app_path);
                 if (string.IsNullOrEmpty(id))
                 {
                     rKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(rootKeyName);
-                    id = getClientRegestryName(rKey, app_path);
+                    id = getClientRegistryName(rKey, app_path);
                 }
                 if (string.IsNullOrEmpty(id))
                 {

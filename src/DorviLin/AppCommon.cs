@@ -132,7 +132,7 @@ namespace DorviLin
 		public IntPtr hwnd;
 		public ProjectRef projectRef;
 		public int projectPositioning;
-		public Action<bool> OnGuiReadyChaged;
+		public Action<bool> OnGuiReadyChanged;
 
 		public AppViewerMirrorClient(AppMasterClient master, int peerId) : base(master, peerId, KindViewer)
 		{

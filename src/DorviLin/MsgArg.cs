@@ -239,7 +239,7 @@ namespace DorviLin
 		public static void Serialize(Stream stream, MsgArgUInt64 instance)
 		{
 			stream.WriteByte(8);
-			ProtocolParser.WriteUInt64(stream, (ulong)instance.val);
+			ProtocolParser.WriteUInt64(stream, instance.val);
 		}
 	}
 

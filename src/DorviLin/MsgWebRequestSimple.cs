@@ -27,7 +27,7 @@ namespace DorviLin
 		
 		public byte[] ContentData { get; set; }
 		
-		public byte[] ResponceData { get; set; }
+		public byte[] ResponseData { get; set; }
 		
 		public string ExceptionMessage { get; set; }
 		
@@ -103,7 +103,7 @@ namespace DorviLin
 						instance.ContentData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 58:
-						instance.ResponceData = ProtocolParser.ReadBytes(stream);
+						instance.ResponseData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 66:
 						instance.ExceptionMessage = ProtocolParser.ReadString(stream);
@@ -160,7 +160,7 @@ namespace DorviLin
 						instance.ContentData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 58:
-						instance.ResponceData = ProtocolParser.ReadBytes(stream);
+						instance.ResponseData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 66:
 						instance.ExceptionMessage = ProtocolParser.ReadString(stream);
@@ -217,7 +217,7 @@ namespace DorviLin
 						instance.ContentData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 58:
-						instance.ResponceData = ProtocolParser.ReadBytes(stream);
+						instance.ResponseData = ProtocolParser.ReadBytes(stream);
 						continue;
 					case 66:
 						instance.ExceptionMessage = ProtocolParser.ReadString(stream);
@@ -277,10 +277,10 @@ namespace DorviLin
 				ProtocolParser.WriteBytes(stream, instance.ContentData);
 			}
 			
-			if (instance.ResponceData != null)
+			if (instance.ResponseData != null)
 			{
 				stream.WriteByte(58);
-				ProtocolParser.WriteBytes(stream, instance.ResponceData);
+				ProtocolParser.WriteBytes(stream, instance.ResponseData);
 			}
 			
 			if (instance.ExceptionMessage != null)

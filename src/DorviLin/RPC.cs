@@ -878,7 +878,7 @@ namespace DorviLin
 				if (do_lock != null)
 				{
 					string message;
-					float state = prs.Get(out message);
+					prs.Get(out message);
 					if (string.Equals("lock", message))
 						do_lock(Result.Ok);
 				}
@@ -904,7 +904,7 @@ namespace DorviLin
 			{
 				string message;
 				int peer_id = 0;
-				float state = prs.Get(out message);
+				prs.Get(out message);
 
 				if (String.Equals("lock", message))
 				{

@@ -228,7 +228,7 @@ namespace DorviLin
 			if (added && connected)
 				appMaster.OnConnected(app);
 			if (readyChanged)
-				viewer.OnGuiReadyChaged?.Invoke(viewer.isGuiReady);
+				viewer.OnGuiReadyChanged?.Invoke(viewer.isGuiReady);
 			if (projectChanged)
 				(appMaster as AppCadMasterClient)?.onViewerChangeProject(viewer, viewer.projectRef, viewer.projectPositioning);
 		}

@@ -190,7 +190,7 @@ namespace Evvirel.Tests
 			var cv = Connect(viewer);
 			var mirror = Until(() => ca.GetApp(viewer.PeerID) as AppViewerMirrorClient);
 			var ready = new TaskCompletionSource<bool>();
-			mirror.OnGuiReadyChaged += r => ready.TrySetResult(r);
+			mirror.OnGuiReadyChanged += r => ready.TrySetResult(r);
 			cv.PostInfo(true, new ProjectRef { bucketName = "b", filePath = "f" }, 3);
 			Assert.True(Wait(ready));
 			Assert.Equal(("f", 3), (mirror.projectRef.filePath, mirror.projectPositioning));
