@@ -433,7 +433,7 @@ namespace DorviLin
 				taskRequestMap.Remove(msgRPC.marker);
 			}
 			if (req.progress_listener != null)
-				req.progress.RemCancelRequestListener(req.progress_listener);
+				req.progress.RemoveCancelRequestListener(req.progress_listener);
 
 			// Continue the calling task again, performed in a thread from the threadpool
 			System.Threading.Tasks.Task.Run(() => req.answer((Result)msgRPC.result, msgRPC.data));
@@ -806,7 +806,7 @@ namespace DorviLin
 							taskRequestMap.Remove(marker);
 						}
 						if (req.progress_listener != null)
-							req.progress.RemCancelRequestListener(req.progress_listener);
+							req.progress.RemoveCancelRequestListener(req.progress_listener);
 						req.answer(Result.Disconnected, null);
 					}
 					catch (Exception e)
@@ -1020,7 +1020,7 @@ namespace DorviLin
 				Action listener = null;
 				listener = () =>
 				{
-					progress.RemCancelRequestListener(listener);
+					progress.RemoveCancelRequestListener(listener);
 					onCancel(item);
 				};
 				progress.AddCancelRequestListener(listener);

@@ -180,7 +180,7 @@ namespace Evvirel
                                 {
                                     selection_cond = new SearchProto.SelectionCondition
                                     {
-                                        operaion = (int)SearchProto.SelectionCondition.OperationKind.OP_KIND_INTERSECTION,
+                                        operation = (int)SearchProto.SelectionCondition.OperationKind.OP_KIND_INTERSECTION,
                                         storage_slot = new SearchProto.SelectionStorageSlot
                                         {
                                             storage_format = (int)SearchProto.SelectionStorageSlot.StorageFormat.FORMAT_SELECTION_BIN_LIILS2,

@@ -45,7 +45,7 @@ namespace Evvirel
 		public void End(amazon.lib.ResultInfo result, object data)
 		{
 			Result = result;
-			progress?.RemCancelRequestListener(cancelListener);
+			progress?.RemoveCancelRequestListener(cancelListener);
 		}
 
 		void Report()

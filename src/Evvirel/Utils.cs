@@ -145,7 +145,7 @@ namespace Evvirel
 
         protected override string GetModelName(CadModelMergeData md)
         {
-            return vib.Extensions2.ToPathString(md.path);
+            return vib.Extensions.ToPathString(md.path);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace Evvirel
         {
             data.name = "test material";
             data.diffuse_color = new Vector3 { x = 0.8f, y = 0.8f, z = 0.8f };
-            data.glossness = 0.9f;
+            data.glossiness = 0.9f;
 
             GuidCalculate();
         }
@@ -335,7 +335,7 @@ namespace Evvirel
             sbMaterial.Append(data.diffuse_map_id);
             sbMaterial.Append(data.scale.x);
             sbMaterial.Append(data.scale.y);
-            sbMaterial.Append(data.glossness);
+            sbMaterial.Append(data.glossiness);
             sbMaterial.Append(data.transparency);
             sbMaterial.Append(data.bump_map_id);
 

@@ -7,7 +7,7 @@ namespace vib
 	{
 		float Threshold { get; set; }
 		void AddCancelRequestListener(Action listener);
-		void RemCancelRequestListener(Action listener);
+		void RemoveCancelRequestListener(Action listener);
 		void CancelRequest();
 		void set(float value, string message);
 		float Get(out string message);
@@ -44,7 +44,7 @@ namespace vib
 			lock (cancelListeners) cancelListeners.Add(listener);
 		}
 
-		public void RemCancelRequestListener(Action listener)
+		public void RemoveCancelRequestListener(Action listener)
 		{
 			lock (cancelListeners) cancelListeners.Remove(listener);
 		}

@@ -70,7 +70,7 @@ namespace vib
 		}
 	}
 
-	public static class Extensions2
+	public static class Extensions
 	{
 		public static string ToPathString(this IEnumerable<string> parts)
 		{

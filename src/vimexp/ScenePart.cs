@@ -66,7 +66,7 @@ namespace vimexp
 				materials[m.Id] = i = materials.Count;
 				var d = m.data;
 				Write("material", i, m.Id, d.name, d.diffuse_color.x, d.diffuse_color.y, d.diffuse_color.z,
-					d.glossness, d.transparency, d.diffuse_map_id, d.scale.x, d.scale.y, d.bump_map_id);
+					d.glossiness, d.transparency, d.diffuse_map_id, d.scale.x, d.scale.y, d.bump_map_id);
 			}
 			return i;
 		}

@@ -103,7 +103,7 @@ namespace Bentley.Interop.MicroStationDGN
 		internal string name;
 
 		public string AttachName => name;
-		public ElementEnumerator GetSelectedElements() => new ComElements { list = Session.Instance.selection.ToList().GetEnumerator() };
+		public ElementEnumerator GetSelectedElements() => new ComElements { enumerator = Session.Instance.selection.ToList().GetEnumerator() };
 		public void Activate() => Session.Instance.Activate(model);
 		public void SelectElement(Element element, bool displayAsSelected) => Session.Instance.Select(((ComElement)element).element);
 
@@ -138,9 +138,9 @@ namespace Bentley.Interop.MicroStationDGN
 
 	class ComElements : ElementEnumerator
 	{
-		internal IEnumerator<Dgn.Elements.Element> list;
+		internal IEnumerator<Dgn.Elements.Element> enumerator;
 
-		public bool MoveNext() => list.MoveNext();
-		public Element Current => new ComElement { element = list.Current };
+		public bool MoveNext() => enumerator.MoveNext();
+		public Element Current => new ComElement { element = enumerator.Current };
 	}
 }

@@ -25,7 +25,7 @@ namespace Evvirel.Tests
 				SwitchbackLink = new SwitchbackLink { project = new ProjectRef { bucketName = "b", filePath = "p" }, document = "a.dgn" },
 				VisualOperations = new List<VisualOperation> { new VisualOperation { selection = new SmartSelectionCondition { items = new List<Condition> { new Condition { selection_cond = new SelectionCondition
 				{
-					operaion = (int)SelectionCondition.OperationKind.OP_KIND_INTERSECTION,
+					operation = (int)SelectionCondition.OperationKind.OP_KIND_INTERSECTION,
 					storage_slot = new SelectionStorageSlot { count = 1, storage = SelectionStorageItemsLIILS.SerializeToBytes(items), storage_hash = -5 }
 				} } } } } }
 			};

@@ -19,7 +19,7 @@ namespace Evvirel.Tests
 		class PathMerger : LinkMergerBase
 		{
 			public PathMerger(CadMergeData d) : base(d) { }
-			protected override string GetModelName(CadModelMergeData md) => vib.Extensions2.ToPathString(md.path);
+			protected override string GetModelName(CadModelMergeData md) => vib.Extensions.ToPathString(md.path);
 			protected override CadModelMergeData FindMergeDataByTag(CadModelMergeData tag) => MergeData?.models.Find(m => m.path.SequenceEqual(tag.path));
 			protected override void UpdateLinkImpl(CadModelMergeData md, VimedTreeNode link) { }
 		}

@@ -174,7 +174,7 @@ namespace vim.SearchProto
 			OP_KIND_INTERSECTION = 1
 		}
 
-		public int operaion { get; set; }
+		public int operation { get; set; }
 
 		public SelectionStorageSlot storage_slot { get; set; }
 
@@ -195,7 +195,7 @@ namespace vim.SearchProto
 				switch (keyByte)
 				{
 					case 8:
-						instance.operaion = (int)ProtocolParser.ReadUInt64(stream);
+						instance.operation = (int)ProtocolParser.ReadUInt64(stream);
 						continue;
 					case 18:
 						instance.storage_slot = SelectionStorageSlot.DeserializeLengthDelimited(stream);
@@ -217,7 +217,7 @@ namespace vim.SearchProto
 		public static void Serialize(Stream stream, SelectionCondition instance)
 		{
 			stream.WriteByte(8);
-			ProtocolParser.WriteUInt64(stream, (ulong)instance.operaion);
+			ProtocolParser.WriteUInt64(stream, (ulong)instance.operation);
 
 			if (instance.storage_slot != null)
 			{

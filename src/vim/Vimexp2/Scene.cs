@@ -9,7 +9,7 @@ namespace vim.Vimexp2
 	{
 		public string name;
 		public Vector3 diffuse_color = new Vector3();
-		public float glossness;
+		public float glossiness;
 		public float transparency;
 		public vimexp.Guid diffuse_map_id;
 		public Vector2 scale = new Vector2();
