@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Evvirel.Tests
 {
-	// Job 1 and the rules of jobs 1 and 4: Export.DoExport on a design written here.
+	// Export and re-export and their rules: Export.DoExport on a design written here.
 	[Collection("Export")]
 	public class ExportTests : IDisposable
 	{

@@ -16,7 +16,7 @@ using static Evvirel.Tests.PluginFixture;
 
 namespace Evvirel.Tests
 {
-	// Jobs 1-3, 5-20: the plug-in on the host stand-in, asked by the test share and viewer or by key-ins.
+	// The plug-in on the host stand-in, asked by the test share and viewer or by key-ins.
 	public class PluginTests : IClassFixture<PluginFixture>
 	{
 		readonly PluginFixture fx;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Evvirel.Tests
 {
-	// Job 21: two clients on the service's router, calls through RPC.cs.
+	// Two clients on the service's router, calls through RPC.cs.
 	public class RpcTests : IDisposable
 	{
 		public class App : AppMasterClient
